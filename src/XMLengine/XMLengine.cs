@@ -26,6 +26,7 @@ namespace Rentania.XMLengine.XMLengine
 		{
       m_mappingPath = mappingPath;
       m_spdefPath = spdefPath;
+      Logger.InstallLogger(Logger.GetLogFileName());
 		}
 
     /// <summary>
@@ -46,8 +47,8 @@ namespace Rentania.XMLengine.XMLengine
           } catch(Exception e){
             string errMsg = string.Format("XMLengine reported an error on {0} while building process. \n\nError:\n{1}", DateTime.Now.ToString("F"), e.Message);
             Trace.WriteLine(e.Message, "Error");
-            // Rethrowing the caught object resets its stack trace; errMsg here is built but never
-            // used.
+            Notify.SendEmail("XMLengine build error", errMsg);
+            // Rethrowing the caught object resets its stack trace.
             throw(e);
           } finally {
             Trace.Flush();
@@ -75,6 +76,7 @@ namespace Rentania.XMLengine.XMLengine
               errMsg = string.Format("XMLengine reported an error on {0} while rolling back! \n\nError:\n{1}", DateTime.Now.ToString("F"), e.Message);
             // we don't disconnect if an error happened. Leave that to the sp.
             }
+            Notify.SendEmail("XMLengine save error", errMsg);
           // we don't want to swallow this error.
             throw new Exception(dal.ErrorMessage);
           }
