@@ -62,7 +62,12 @@ def text_encoding(ttype):
     return 'utf-16-le' if ttype in UNICODE_TYPES else 'cp1252'
 
 
-def decode_fixed(ttype, raw):
+def decode_value(typeinfo, raw):
+    """Value of a fixed-length or numeric parameter from its bytes (without the length byte)."""
+    ttype = typeinfo[0]
+    if ttype in NUMERIC_TYPES:
+        value = decimal.Decimal(int.from_bytes(raw[1:], 'little')).scaleb(-typeinfo[3])
+        return value if raw[0] == 1 else -value
     if ttype == 0x26:
         return int.from_bytes(raw, 'little', signed=len(raw) != 1)
     if ttype == 0x6D:
@@ -138,23 +143,13 @@ def parse_rpc(data):
         status = data[pos]
         start = pos = pos + 1
         ttype = data[pos]
-        if ttype in FIXED_TYPES:
-            pos += 2
+        if ttype in FIXED_TYPES + NUMERIC_TYPES:
+            pos += 2 if ttype in FIXED_TYPES else 4
             typeinfo = data[start:pos]
             length = data[pos]
             raw = data[pos + 1:pos + 1 + length]
             pos += 1 + length
-            value = decode_fixed(ttype, raw) if length else None
-        elif ttype in NUMERIC_TYPES:
-            pos += 4
-            typeinfo = data[start:pos]
-            length = data[pos]
-            raw = data[pos + 1:pos + 1 + length]
-            pos += 1 + length
-            value = None
-            if length:
-                value = decimal.Decimal(int.from_bytes(raw[1:], 'little')).scaleb(-typeinfo[3])
-                value = value if raw[0] == 1 else -value
+            value = decode_value(typeinfo, raw) if length else None
         elif ttype in CHAR_TYPES + TEXT_TYPES:
             lensize = 2 if ttype in CHAR_TYPES else 4
             pos += 1 + lensize + 5
