@@ -112,8 +112,7 @@ def encode_value(typeinfo, value):
             raw = struct.pack('<HH', delta.days, delta.seconds // 60)
     else:
         value = decimal.Decimal(str(value))
-        scale = max(0, -value.as_tuple().exponent)
-        magnitude = int(abs(value).scaleb(scale))
+        magnitude = int(abs(value).scaleb(typeinfo[3]))  # the scale output_typeinfo announced
         raw = bytes([1 if value >= 0 else 0]) + magnitude.to_bytes(16, 'little')
     return bytes([len(raw)]) + raw
 
@@ -189,7 +188,7 @@ class TdsHandler(socketserver.BaseRequestHandler):
         return buf
 
     def read_message(self):
-        data, reset, ptype = b'', False, None
+        data, reset = b'', False
         while True:
             header = self.recv_exact(8)
             if header is None:
