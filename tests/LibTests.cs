@@ -95,12 +95,12 @@ namespace Rentania.XMLengine.Tests
       string xslPath = TempPath("names.xsl");
       File.WriteAllText(xslPath,
         "<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'>" +
-        "<xsl:template match='/'><names><xsl:for-each select='//Guest'><n><xsl:value-of select='@Name'/></n>" +
+        "<xsl:template match='/'><names title='Gäste'><xsl:for-each select='//Guest'><n><xsl:value-of select='@Name'/></n>" +
         "</xsl:for-each></names></xsl:template></xsl:stylesheet>");
       XmlHelper xml = new XmlHelper();
-      xml.LoadXml("<Booking><Guest Name='Alice'/><Guest Name='Bob'/></Booking>");
+      xml.LoadXml("<Booking><Guest Name='Zoë'/><Guest Name='Bob'/></Booking>");
       string plain = xml.transformXml(xslPath);
-      Assert.Matches(@"<names>\s*<n>Alice</n>\s*<n>Bob</n>\s*</names>", plain);
+      Assert.Matches(@"^<names title=""Gäste"">\s*<n>Zoë</n>\s*<n>Bob</n>\s*</names>", plain);
       Assert.Equal(plain, xml.transformXml(xslPath, true));
       Assert.Equal(plain, xml.transformXml(xslPath, true));
     }

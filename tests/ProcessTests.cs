@@ -1,4 +1,7 @@
 using System;
+using System.Configuration;
+using System.Data;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -81,6 +84,34 @@ namespace Rentania.XMLengine.Tests
       Exception error = Assert.ThrowsAny<Exception>(() => Save(source.Replace("Name=\"Bobby Johnson\"", "Name=\"\"")));
       Assert.Equal("Parameter guest_name (non-nullable) is empty.", error.Message);
       Assert.Equal("0", Query("SELECT count(*) FROM customer"));
+    }
+
+    class SqlAccess : Lib.DABaseSql
+    {
+      public SqlAccess(string supportTransaction) : base(ConfigurationManager.AppSettings["ConnectString"], supportTransaction) {}
+
+      public void SaveAddress(string street)
+      {
+        ExecuteNonQuery("save_address", new SqlParameter[] { CreateParam("@address_id", SqlDbType.Int, ParameterDirection.Output),
+          CreateParam("@street", SqlDbType.VarChar, street), CreateParam("@city", SqlDbType.VarChar, null) });
+      }
+    }
+
+    [Fact]
+    public void TransactionsArePerInstanceAndDisposeEndsThem()
+    {
+      new SqlAccess("0").Dispose();
+      SqlAccess access = new SqlAccess("1");
+      access.SaveAddress("Harbour Road");
+      access.Rollback();
+      access.Disconnect();
+      Assert.Equal("0", Query("SELECT count(*) FROM address"));
+
+      using (access = new SqlAccess("1"))
+      {
+        access.SaveAddress("Harbour Road");
+      }
+      Assert.Equal("0", Query("SELECT count(*) FROM pg_stat_activity WHERE usename = 'xmlengine' AND state = 'idle in transaction'"));
     }
 
     static XmlNode Element(string xml)

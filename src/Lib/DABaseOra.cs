@@ -34,11 +34,9 @@ namespace Rentania.XMLengine.Lib
 		protected OracleTransaction _oraTransaction = null;    //OracleClent内嵌事务处理类
 		protected OracleConnection _oraConn = null;            //OracleConnect内嵌数据库连接
 		/// <summary>
-		/// Static, so one flag is shared by every instance of every derived class. A constructor
-		/// can only set it to false and nothing in this class sets it back to true, so once any
-		/// instance is built with "0", all later instances skip transactions as well.
+		/// Per instance: the constructor sets it to false when that instance is built with "0".
 		/// </summary>
-		protected static bool _isTrans = true;                 //指示当前连接事务处理方式
+		protected bool _isTrans = true;                 //指示当前连接事务处理方式
 		#endregion
 
 
@@ -62,7 +60,7 @@ namespace Rentania.XMLengine.Lib
 			if (supportTransaction == "0")
 			{
 				// Only the exact string "0" turns transactions off; null, "" or any other value
-				// leaves the shared flag as it was.
+				// leaves them on.
 				_isTrans = false;
 			}
 		}
@@ -75,6 +73,11 @@ namespace Rentania.XMLengine.Lib
 		///</summary>
 		public void Dispose()
 		{
+			// Closing the connection also ends a transaction that is still pending.
+			if (_oraConn != null)
+			{
+				Disconnect();
+			}
 		}
 		///<summary>
 		/// 执行事务提交

@@ -31,10 +31,9 @@ namespace Rentania.XMLengine.Lib
 		protected SqlTransaction _sqlTransaction = null;    //SqlClent内嵌事务处理类
 		protected SqlConnection _sqlConn = null;            //SqlConnect内嵌数据库连接
 		/// <summary>
-		/// Shared across all instances because it is static. The constructor can only clear it, so
-		/// a single instance built with "0" disables transactions for every later instance too.
+		/// Per instance: the constructor clears it when that instance is built with "0".
 		/// </summary>
-		protected static bool _isTrans = true;              //指示当前连接事务处理方式
+		protected bool _isTrans = true;              //指示当前连接事务处理方式
 		#endregion
 
 		#region Constructor
@@ -56,8 +55,7 @@ namespace Rentania.XMLengine.Lib
 			// if support transaction?
 			if (supportTransaction == "0")
 			{
-				// Any value other than exactly "0", including null, leaves the shared flag
-				// untouched.
+				// Any value other than exactly "0", including null, leaves transactions on.
 				_isTrans = false;
 			}
 		}
@@ -106,6 +104,11 @@ namespace Rentania.XMLengine.Lib
 		///</summary>
 		public void Dispose()
 		{
+			// Closing the connection also ends a transaction that is still pending.
+			if (_sqlConn != null)
+			{
+				Disconnect();
+			}
 		}
 		///<summary>
 		/// 数据库访问基础类
@@ -214,9 +217,9 @@ namespace Rentania.XMLengine.Lib
 					}
 					break;
 				default:
-					// Other types, such as Bit or Image, take the caller's value unchanged, null
-					// included.
-					parameter.Value = objValue;
+					// Other types, such as Bit or Image, take the caller's value unchanged; null
+					// is sent as database null.
+					parameter.Value = objValue ?? DBNull.Value;
 					break;
 			}
 			return parameter;

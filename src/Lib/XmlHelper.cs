@@ -108,9 +108,9 @@ namespace Rentania.XMLengine.Lib{
 			xsl.Load(xslPath);
 			
 			MemoryStream memoryStream = new MemoryStream();
-			// The output is written and decoded as ASCII, so both steps must use the same
-			// encoding.
-			XmlTextWriter xmlWriter = new XmlTextWriter(memoryStream, System.Text.Encoding.ASCII);
+			// The output is written and decoded as UTF-8 without a byte order mark, so both steps
+			// must use the same encoding.
+			XmlTextWriter xmlWriter = new XmlTextWriter(memoryStream, new UTF8Encoding(false));
 			xmlWriter.Formatting = Formatting.Indented;
 			xmlWriter.Indentation = 4;
 			xsl.Transform(m_xmldoc, null, xmlWriter);
@@ -118,7 +118,7 @@ namespace Rentania.XMLengine.Lib{
 			// returned string.
 			xmlWriter .Flush();
 			memoryStream.Flush(); 
-			string strReturn = System.Text.Encoding.ASCII.GetString(memoryStream.ToArray());
+			string strReturn = System.Text.Encoding.UTF8.GetString(memoryStream.ToArray());
 			memoryStream.Close();
 			xmlWriter.Close();
 			return strReturn;
@@ -137,13 +137,13 @@ namespace Rentania.XMLengine.Lib{
 			xsl.Load(xslPath);
 			}
 			MemoryStream memoryStream = new MemoryStream();
-			XmlTextWriter xmlWriter = new XmlTextWriter(memoryStream, System.Text.Encoding.ASCII);
+			XmlTextWriter xmlWriter = new XmlTextWriter(memoryStream, new UTF8Encoding(false));
 			xmlWriter.Formatting = Formatting.Indented;
 			xmlWriter.Indentation = 4;
 			xsl.Transform(m_xmldoc, null, xmlWriter);
 			xmlWriter .Flush();
 			memoryStream.Flush(); 
-			string strReturn = System.Text.Encoding.ASCII.GetString(memoryStream.ToArray());
+			string strReturn = System.Text.Encoding.UTF8.GetString(memoryStream.ToArray());
 			memoryStream.Close();
 			xmlWriter.Close();
 			return strReturn;
@@ -171,7 +171,7 @@ namespace Rentania.XMLengine.Lib{
 				{
 					m_xsltStream.Close();
 				}
-				m_xsltStream = new MemoryStream(System.Text.Encoding.ASCII.GetBytes(str));
+				m_xsltStream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(str));
 			}
 			// A reader from an earlier call may have left the stream at its end, so each new
 			// reader starts from the beginning.
