@@ -62,6 +62,19 @@ namespace Rentania.XMLengine.Tests
     }
 
     [Fact]
+    public void EachEngineReadsItsOwnMappingAndDefinitions()
+    {
+      Save(source);
+      string dir = Path.GetTempPath();
+      string mapping = Path.Combine(dir, "address-mapping.xml"), spdef = Path.Combine(dir, "address-spdef.xml");
+      File.WriteAllText(mapping, "<Mapping><Address xpath='Rentals/Customer/Address' spnode='OnlyAddress' /></Mapping>");
+      File.WriteAllText(spdef, "<SP><OnlyAddress sp='save_address'><address_id source='sp' dbtype='int' />" +
+        "<street xpath='@Street' dbtype='varchar' /><city xpath='@City' dbtype='varchar' /></OnlyAddress></SP>");
+      new XMLengine.XMLengine(mapping, spdef).Process(source);
+      Assert.Equal("1|2", Query("SELECT (SELECT count(*) FROM customer), (SELECT count(*) FROM address)"));
+    }
+
+    [Fact]
     public void RefusedValueRollsBackAndMailsTheError()
     {
       string[] before = Directory.GetFiles(Maildir);

@@ -19,10 +19,11 @@ namespace Rentania.XMLengine.XMLengine
       internal const string cnsSP_ROOT = "SP/*";
     }
     /// <summary>
-    /// Static: the parsed definitions are shared by every SPLoader, so the file path of the first
-    /// loader to build wins for the whole process.
+    /// Static: the parsed definitions are shared by every SPLoader until one asks for another file
+    /// path, which builds them again from that file.
     /// </summary>
     private static bool m_isBuilt = false;
+    private static string m_builtPath = null;
     private static SProcs m_spConfigs = new SProcs();
     private string m_spDefPath;
 
@@ -35,7 +36,7 @@ namespace Rentania.XMLengine.XMLengine
     {
       get
       {
-        if(!m_isBuilt){
+        if(!m_isBuilt || m_builtPath != m_spDefPath){
           Build();
         }
         return m_spConfigs;
@@ -47,7 +48,7 @@ namespace Rentania.XMLengine.XMLengine
     /// definition.
     /// </summary>
     public SProc GetSProc(string spName){
-      if(!m_isBuilt){
+      if(!m_isBuilt || m_builtPath != m_spDefPath){
         Build();
       }
       SProc sp = m_spConfigs.Item(spName);
@@ -63,9 +64,15 @@ namespace Rentania.XMLengine.XMLengine
     /// </summary>
     private SProcs Build(){
       // this step would be too slow to do each time.
+      m_isBuilt = false;
+      m_spConfigs = new SProcs();
       StreamReader sr = new StreamReader(m_spDefPath);
       Lib.XmlHelper xmlSP = new Lib.XmlHelper();
-      xmlSP.LoadXml(sr.ReadToEnd());
+      try{
+        xmlSP.LoadXml(sr.ReadToEnd());
+      } finally {
+        sr.Close();
+      }
       SProc sp;
       XmlNodeList spNodes = xmlSP.GetNodes(cns.cnsSP_ROOT);
       Trace.WriteLine("Processing " + m_spDefPath);
@@ -75,6 +82,7 @@ namespace Rentania.XMLengine.XMLengine
         m_spConfigs.Add(sp);
         Trace.WriteLine(sp.SPName + " built.");
       }
+      m_builtPath = m_spDefPath;
       m_isBuilt = true;
       return m_spConfigs;
     }

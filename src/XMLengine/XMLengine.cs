@@ -13,9 +13,9 @@ namespace Rentania.XMLengine.XMLengine
     private string m_mappingPath = string.Empty;
     private string m_spdefPath = string.Empty;
     /// <summary>
-    /// Save as static mapping at first. Then check SProc later.
+    /// Save this engine's mapping at first. Then check SProc later.
     /// </summary>
-    static private string m_xmlMapping = string.Empty;
+    private string m_xmlMapping = string.Empty;
 
     /// <summary>
     /// Constructs a processing engine with its mapping file and stored procedure definition file.
@@ -54,31 +54,32 @@ namespace Rentania.XMLengine.XMLengine
             Trace.Flush();
           }
           DAL dal = new DAL();
-          // Save records failures in dal.ErrorMessage instead of throwing at the top node, so the
-          // error check below decides commit or rollback.
-          node.Save(dal);
-          if(dal.ErrorMessage == string.Empty){
-            Trace.WriteLine("Save completed, about to commit.");
-            dal.Commit();
-            Trace.WriteLine("Committed.");
-            dal.Disconnect();
-          }else{
-            Trace.WriteLine("Rolling back transaction. Error: " + dal.ErrorMessage, "Error");
-            string errMsg = string.Format("XMLengine reported an error on {0} while saving. \n\nError:\n{1}", DateTime.Now.ToString("F"), dal.ErrorMessage);
-            // If rollback throws, Disconnect is skipped and the original save error is still
-            // raised below.
-            try{
-              dal.Rollback();
-              Trace.WriteLine("Rolled back.");
-              dal.Disconnect();
-            } catch(Exception e){
-              Trace.WriteLine("Error while rolling back. " + e.Message);
-              errMsg = string.Format("XMLengine reported an error on {0} while rolling back! \n\nError:\n{1}", DateTime.Now.ToString("F"), e.Message);
-            // we don't disconnect if an error happened. Leave that to the sp.
+          try{
+            // Save records failures in dal.ErrorMessage instead of throwing at the top node, so the
+            // error check below decides commit or rollback.
+            node.Save(dal);
+            if(dal.ErrorMessage == string.Empty){
+              Trace.WriteLine("Save completed, about to commit.");
+              dal.Commit();
+              Trace.WriteLine("Committed.");
+            }else{
+              Trace.WriteLine("Rolling back transaction. Error: " + dal.ErrorMessage, "Error");
+              string errMsg = string.Format("XMLengine reported an error on {0} while saving. \n\nError:\n{1}", DateTime.Now.ToString("F"), dal.ErrorMessage);
+              // If rollback throws, the original save error is still raised below.
+              try{
+                dal.Rollback();
+                Trace.WriteLine("Rolled back.");
+              } catch(Exception e){
+                Trace.WriteLine("Error while rolling back. " + e.Message);
+                errMsg = string.Format("XMLengine reported an error on {0} while rolling back! \n\nError:\n{1}", DateTime.Now.ToString("F"), e.Message);
+              }
+              Notify.SendEmail("XMLengine save error", errMsg);
+            // we don't want to swallow this error.
+              throw new Exception(dal.ErrorMessage);
             }
-            Notify.SendEmail("XMLengine save error", errMsg);
-          // we don't want to swallow this error.
-            throw new Exception(dal.ErrorMessage);
+          } finally {
+            // Disconnecting also ends a transaction that a failed commit or rollback left open.
+            dal.Disconnect();
           }
         }
         xmlConfig.Clear();
@@ -99,7 +100,7 @@ namespace Rentania.XMLengine.XMLengine
     /// <summary>
     /// Changing mapping structure should be done with caution, because a suitable
     /// SP must be provided for that structure.
-    /// Static mapping information is now only built once, instead of evey time it is called.
+    /// Mapping information is now only built once per engine, instead of evey time it is called.
     /// </summary>
     protected void getInputReady(){
       // An empty or missing mapping file leaves m_xmlMapping empty, so it is read again on every
