@@ -76,8 +76,8 @@ namespace Rentania.XMLengine.XMLengine
     /// </summary>
     protected void parseMappingNode(XmlNode curConfigNode){
       m_tableName = curConfigNode.Name;
-      XmlAttribute xpathAttri = (XmlAttribute)curConfigNode.Attributes[m_attributXPath4Mapping];
-      XmlAttribute sp = (XmlAttribute)curConfigNode.Attributes[m_attributSPName4Mapping];
+      XmlAttribute xpathAttri = curConfigNode.Attributes[m_attributXPath4Mapping];
+      XmlAttribute sp = curConfigNode.Attributes[m_attributSPName4Mapping];
       
       if(xpathAttri == null){
         Trace.WriteLine(string.Format("XPath for table {0} not found, assume it is relational node!", m_tableName));
@@ -144,7 +144,7 @@ namespace Rentania.XMLengine.XMLengine
       // Go deeper to get children
       XmlNodeList arrMappingNodes = xmlMapping.GetNodes("*/*");
       foreach(XmlNode mappingNode in arrMappingNodes){
-        XmlAttribute xpath = (XmlAttribute)mappingNode.Attributes[m_attributXPath4Mapping];
+        XmlAttribute xpath = mappingNode.Attributes[m_attributXPath4Mapping];
         // InfiniteLoop-Risk! : No mapping's attribute is definitly means that we got a relational node.
         if(xpath == null){
           XMLNode node = new XMLNode(string.Empty, mappingNode.OuterXml, this, m_spdefPath);
@@ -160,7 +160,7 @@ namespace Rentania.XMLengine.XMLengine
           s1 = string.Format(s1, TableName, mappingNode.OuterXml);
           Trace.WriteLine(s1);
         }else{
-          string x = ((XmlNode)mappingNode.Attributes[m_attributXPath4Mapping]).Value;
+          string x = xpath.Value;
           // One child node is created per matching source element, so three matches yield three
           // saves of the same mapping.
           XmlNodeList sourceNodes = xmlParentSource.GetNodes("*/" + x);
