@@ -129,15 +129,13 @@ namespace Rentania.XMLengine.Lib
 				className = method.ReflectedType.FullName;
 			}while(className.StartsWith("System") || className.EndsWith("TraceListener"));
 
-			string result;
 			// For Trace.WriteLine("x", "Error") called from NS.Foo.Bar, this gives the time, then
 			// " | NS.Foo.Bar | Error: x". With no category, the "Error: " part is left out.
-			result = DateTime.Now + m_mark + className + "." + method.Name + m_mark + logInfo;
+			string result = DateTime.Now + m_mark + className + "." + method.Name + m_mark + logInfo;
 
-			string errorLv;
-			errorLv = DateTime.Now + m_mark + className + "." + method.Name + m_mark + level + ": " + logInfo;
+			string errorLv = DateTime.Now + m_mark + className + "." + method.Name + m_mark + level + ": " + logInfo;
 
-			if((level != string.Empty) && (level != ""))
+			if(level != string.Empty)
 			{
 				return errorLv;
 			}

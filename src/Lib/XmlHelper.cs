@@ -160,10 +160,9 @@ namespace Rentania.XMLengine.Lib{
 			if( m_xsltPath != xslPath || m_xsltStream == null || m_xsltStream.Length == 0)
 			{
 				m_xsltPath = xslPath;
-				string str = string.Empty;
 
 				System.IO.StreamReader sr = new StreamReader(xslPath);
-				str = sr.ReadToEnd();
+				string str = sr.ReadToEnd();
 				sr.Close();
 
 				// Closes the previous buffer before it is replaced by the new file text.

@@ -56,7 +56,7 @@ namespace Rentania.XMLengine.XMLengine
 		public SPArgs Execute(SProc config)
 		{
 			// execute with the same connection open for all --
-			SPArgs spReturn = new SPArgs();
+			SPArgs spReturn;
 			switch ( dbEnv.ToUpper() )
 			{
 				case  cnsSQL:

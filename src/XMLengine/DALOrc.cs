@@ -29,9 +29,7 @@ namespace Rentania.XMLengine.XMLengine
 				ExecuteNonQuery(config.SPName, prms);
 				Trace.WriteLine(config.SPName + " executed successfully.");
 
-				SPArgs spReturn = new SPArgs();
-				spReturn = FillOutputParams(config.Parameters, prms);
-				return spReturn;
+				return FillOutputParams(config.Parameters, prms);
 			}
 			catch (Exception ex) 
 			{

@@ -24,9 +24,7 @@ namespace Rentania.XMLengine.XMLengine
 				ExecuteNonQuery(config.SPName, prms);
 				Trace.WriteLine(config.SPName + " executed successfully.");
 
-				SPArgs spReturn = new SPArgs();
-				spReturn = FillOutputParams(config.Parameters, prms);
-				return spReturn;
+				return FillOutputParams(config.Parameters, prms);
 			}
 			catch (Exception ex) 
 			{

@@ -263,10 +263,9 @@ namespace Rentania.XMLengine.XMLengine
             }
           }
           Trace.WriteLine("Parent & Child parameter acquired.");
-          SPArgs args = dal.Execute(m_config);
           // Replaces the arguments with what Execute returns so output values are visible to
           // children and to GetOutParameter.
-          m_config.Parameters = args;
+          m_config.Parameters = dal.Execute(m_config);
           m = "Table level {0} saved, call child.Save()";
           m = string.Format(m, this.TableName);
           Trace.WriteLine(m);
