@@ -180,7 +180,7 @@ namespace Rentania.XMLengine.XMLengine
 				if (m_referenceNode == string.Empty || m_referenceParam == string.Empty)
 				{
 					error = string.Format("If attribute {0}={1} then, attributes {2} and {3} must be defined.", 
-									"source", strPRMSrc, cns.cnsNODE, cns.cnsPARAM );
+									cns.cnsSOURCE, strPRMSrc, cns.cnsNODE, cns.cnsPARAM );
 				}
 			}
 			if (error != string.Empty)
