@@ -145,11 +145,11 @@ namespace Rentania.XMLengine.Lib
 		///</summary>
 		///<param name="sqlCommand">OracleCommand语句</param>
 		///<returns>OracleCommand 的一个实例</returns>
-		protected OracleCommand CreateCommand(string OracleCommand)
+		protected OracleCommand CreateCommand(string sqlCommand)
 		{
 			// Same as CreateSPCommand but for SQL text: no connection is attached and the
 			// transaction is captured when the command is built.
-			OracleCommand oraCmd = new OracleCommand(OracleCommand);
+			OracleCommand oraCmd = new OracleCommand(sqlCommand);
 			oraCmd.CommandType = CommandType.Text;
 			// if transaction is needed
 			if (_isTrans)
@@ -384,17 +384,17 @@ namespace Rentania.XMLengine.Lib
 		{
 			// Unlike the other Execute methods, this overload runs the string as SQL text and
 			// takes no parameters.
-			OracleCommand commrand = new OracleCommand(queryString, _oraConn);
-			commrand.CommandType = CommandType.Text;
+			OracleCommand oraCmd = new OracleCommand(queryString, _oraConn);
+			oraCmd.CommandType = CommandType.Text;
 			DataSet ds = new DataSet("Table");
 			OracleDataAdapter a = new OracleDataAdapter();
 			Connect();
 			// if transaction is needed
 			if (_isTrans)
 			{
-				commrand.Transaction = _oraTransaction;
+				oraCmd.Transaction = _oraTransaction;
 			}
-			a.SelectCommand = commrand;
+			a.SelectCommand = oraCmd;
 			a.Fill(ds);
 			return ds;
 		}

@@ -88,7 +88,7 @@ namespace Rentania.XMLengine.XMLengine
 					}
 					catch(Exception ex)
 					{
-						throw new Exception(getParamterExMessage(spParam, ex));
+						throw new Exception(getParameterExMessage(spParam, ex));
 					}		
 					continue;
 				}
@@ -102,7 +102,7 @@ namespace Rentania.XMLengine.XMLengine
 					}
 					catch(Exception ex)
 					{
-						throw new Exception(getParamterExMessage(spParam, ex));
+						throw new Exception(getParameterExMessage(spParam, ex));
 					}
 					continue;
 				}
@@ -114,13 +114,13 @@ namespace Rentania.XMLengine.XMLengine
 				}
 				catch(Exception ex)
 				{
-					throw new Exception(getParamterExMessage(spParam, ex));
+					throw new Exception(getParameterExMessage(spParam, ex));
 				}
 			}
 			return prms;
 		}
 
-		protected static string getParamterExMessage(SPArg param, Exception ex)
+		protected static string getParameterExMessage(SPArg param, Exception ex)
 		{
 			string message = "Parameter {0} with specified type {1} cannot be created : {2}";
 			message = string.Format(message, param.Name, param.DBType, ex.Message);

@@ -12,8 +12,8 @@ namespace Rentania.XMLengine.XMLengine
     {
     }
 
-    public void Add(XMLNode XMLNode){
-      List.Add(XMLNode);
+    public void Add(XMLNode node){
+      List.Add(node);
     }
 
     public void Remove(int index)

@@ -30,7 +30,7 @@ namespace Rentania.XMLengine.XMLengine
 		}
 
     /// <summary>
-    /// Call this to get everything done. xmlSource will be saved based on m_xmlDataMapping.
+    /// Call this to get everything done. xmlSource will be saved based on m_xmlMapping.
     /// </summary>
     /// <param name="xmlSource">xml from client to be saved</param>
     public void Process(string xmlSource){
